@@ -1,0 +1,60 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+internal static class PortalTests
+{
+    internal static int Run()
+    {
+        // RejectionCount counts both passed assertions and expected rejections, and it becomes the
+        // return value.
+        int RejectionCount = 0; void Expect(bool b) { if (!b) throw new Exception("Portal fixture " + RejectionCount); RejectionCount++; }
+        // These are rejected: plain http, a lookalike suffix host, a foreign host, an IP address,
+        // userinfo, a non-default port, a fragment, and CRLF.
+        string[] bad = {
+            "http://www.sefaz.rs.gov.br/", "https://www.sefaz.rs.gov.br.evil.test/", "https://evil.test/", "https://127.0.0.1/", "https://user@www.sefaz.rs.gov.br/", "https://www.sefaz.rs.gov.br:8443/", "https://www.sefaz.rs.gov.br/#x", "https://www.sefaz.rs.gov.br/\r\nX: y"
+        };
+        foreach (string url in bad) ExpectRejected(() => { PortalTransport.ValidateUrl("rs", url); });
+        Expect(PortalTransport.ValidateUrl("pr", "https://receita.pr.gov.br/certificado/index").Host == "receita.pr.gov.br");
+
+        using var fields = JsonDocument.Parse("{\"columns\":[{\"data\":\"key\",\"search\":{\"value\":\"\",\"regex\":\"false\"}}]}");
+        // Nested objects and arrays flatten into form keys such as columns[0][search][regex].
+        var flattened = PortalTransport.Fields(fields.RootElement, "").ToDictionary(p => p.Key, p => p.Value);
+        Expect(flattened["columns[0][search][regex]"] == "false"); Expect(flattened["columns[0][data]"] == "key");
+        using var valid = JsonDocument.Parse("{\"url\":\"https://www.sefaz.rs.gov.br/query\",\"method\":\"POST\",\"fields\":{\"id\":\"1\"},\"multipart\":false,\"headers\":[\"Origin: https://www.sefaz.rs.gov.br\"],\"limit\":100}");
+        using var prepared = PortalTransport.Prepare("rs", valid.RootElement);
+        Expect(prepared.Content.ReadAsStringAsync().Result == "id=1");
+        // Credential, cookie and cross-origin headers, and CRLF header injection, must all make
+        // Prepare throw.
+        foreach (string header in new[] { "Authorization: secret", "Cookie: x=1", "Referer: https://evil.test/", "X-Requested-With: x\r\nInjected: y" })
+        {
+            object request = new { url = "https://www.sefaz.rs.gov.br/", method = "GET", fields = (string)null, multipart = false, headers = new[] { header }, limit = 100 };
+            string raw = JsonSerializer.Serialize(request);
+            using var document = JsonDocument.Parse(raw);
+            ExpectRejected(() => PortalTransport.Prepare("rs", document.RootElement));
+        }
+
+        using var SigningKey = RSA.Create(2048);
+        // "algoritimoHash" is the exact key PortalPrChallenge reads, spelled as given.
+        static string BuildSignRequest(string algorithm, string[] hashes) => JsonSerializer.Serialize(new { challenge = JsonSerializer.Serialize(new { algoritimoHash = algorithm, tipo = "Hexadecimal", codificacaoDado = "Hexadecimal", nonce = "fixed", grupos = new[] { new { identificador = "group", hashes } } }) });
+        byte[] SignWithKey(byte[] data) => SigningKey.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var signed = JsonDocument.Parse(PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "010203" }), SignWithKey));
+        Expect(signed.RootElement.GetProperty("nonce").GetString() == "fixed");
+        byte[] signature = Convert.FromHexString(signed.RootElement.GetProperty("assinaturas")[0].GetProperty("hashes")[0].GetString()!);
+        // The hex hash "010203" must be signed as the raw bytes 1,2,3, and the result must verify
+        // with the same key.
+        Expect(SigningKey.VerifyData(new byte[] { 1, 2, 3 }, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        // SHA1 is refused before any signing happens, because the signer would throw with a
+        // different exception.
+        ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA1", new[] { "01" }), _ => throw new Exception()));
+        // These must all be rejected: a batch of more than one hash, an empty list, and odd-length
+        // hex.
+        ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "01", "02", "03" }), _ => [1]));
+        ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA256", Array.Empty<string>()), _ => [1]));
+        ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "0" }), _ => [1]));
+        return RejectionCount;
+        void ExpectRejected(Action action) { try { action(); } catch { RejectionCount++; return; } throw new Exception("Portal fixture accepted unsafe input"); }
+    }
+}
