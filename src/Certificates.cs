@@ -117,7 +117,7 @@ internal static class Certificates {
             byte[] signature = key.SignData(challenge, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             using RSA publicKey = cert.GetRSAPublicKey();
             if (!publicKey.VerifyData(challenge, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw new InvalidOperationException("PRIVATE_KEY_TEST_FAILED");
-            return new { valid = true, privateKey = false, compatibility = false };
+            return new { valid = true, privateKey = true, compatibility = true };
         }
     }
 }

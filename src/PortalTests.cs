@@ -37,8 +37,9 @@ internal static class PortalTests
         }
 
         using var SigningKey = RSA.Create(2048);
-        // "algoritimoHash" is the exact key PortalPrChallenge reads, spelled as given.
-        static string BuildSignRequest(string algorithm, string[] hashes) => JsonSerializer.Serialize(new { challenge = JsonSerializer.Serialize(new { algoritimoHash = algorithm, tipo = "Hexadecimal", codificacaoDado = "Hexadecimal", nonce = "fixed", grupos = new[] { new { identificador = "group", hashes } } }) });
+        // The challenge is built in the shape PortalPrChallenge.Sign reads: inicializadoJson holding
+        // algoritmoHash, formatoDadosEntrada, formatoDadosSaida, nonce and assinaturas.
+        static string BuildSignRequest(string algorithm, string[] hashes) => JsonSerializer.Serialize(new { inicializadoJson = JsonSerializer.Serialize(new { algoritmoHash = algorithm, formatoDadosEntrada = "Hexadecimal", formatoDadosSaida = "Hexadecimal", nonce = "fixed", assinaturas = new[] { new { hashes } } }) });
         byte[] SignWithKey(byte[] data) => SigningKey.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var signed = JsonDocument.Parse(PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "010203" }), SignWithKey));
         Expect(signed.RootElement.GetProperty("nonce").GetString() == "fixed");

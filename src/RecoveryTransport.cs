@@ -1,3 +1,5 @@
+using System.Xml.Linq;
+
 /// <summary>
 /// Builds, checks and sends a national distribution request that asks for one invoice by access
 /// key, and accepts the answer only when it returns that same invoice for this company.
@@ -29,7 +31,7 @@ internal static class RecoveryTransport
     internal static object Parse(string response, string document, int environment, string key, string cursor)
     {
         // The cursor is not read from the response; it must already be 15 digits and is returned
-        // unchanged as both cursor and nextCursor.
+        // unchanged as both nsu and maxNsu.
         if (!System.Text.RegularExpressions.Regex.IsMatch(cursor, "^[0-9]{15}$"))
         {
             throw new InvalidOperationException("INVALID_NSU");
@@ -90,7 +92,7 @@ internal static class RecoveryTransport
             }
             documents.Add(new { key, schema });
         }
-        return new { status, cursor, nextCursor = cursor, documents = documents, raw = response };
+        return new { status, nsu = cursor, maxNsu = cursor, documents = documents, raw = response };
     }
 
     internal static object Fetch(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, string document, int uf, int environment, string key, string cursor)
