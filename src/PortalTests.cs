@@ -47,9 +47,9 @@ internal static class PortalTests
         // The hex hash "010203" must be signed as the raw bytes 1,2,3, and the result must verify
         // with the same key.
         Expect(SigningKey.VerifyData(new byte[] { 1, 2, 3 }, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        // SHA1 is refused before any signing happens, because the signer would throw with a
-        // different exception.
-        ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA1", new[] { "01" }), _ => throw new Exception()));
+        // SHA1 is refused before any signing happens; the signer succeeds, so only that refusal
+        // counts as a rejection.
+        ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA1", new[] { "01" }), _ => [1]));
         // These must all be rejected: a batch of more than one hash, an empty list, and odd-length
         // hex.
         ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "01", "02", "03" }), _ => [1]));
