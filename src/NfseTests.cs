@@ -14,11 +14,11 @@ internal static class NfseTests
         const string nsu = "000000000000000";
         string key = new('1', 50);
         string xml = "<NFSe xmlns=\"http://www.sped.fazenda.gov.br/nfse\"><infNFSe Id=\"NFS" + key + "\"/></NFSe>";
-        foreach (bool buffered in new[] { false, true })
+        foreach (bool doubleBase64 in new[] { false, true })
         {
             // One pass sends the gzip payload as plain base64, the other base64-encodes that
             // base64 text again, so both decode paths in Parse are covered.
-            var value = JsonSerializer.SerializeToElement(NfseTransport.Parse(Response(xml, "1", "NFSE", buffered), 1, nsu));
+            var value = JsonSerializer.SerializeToElement(NfseTransport.Parse(Response(xml, "1", "NFSE", doubleBase64), 1, nsu));
             if (value.GetProperty("status").GetInt32() != 138 || value.GetProperty("documents").GetArrayLength() != 1) throw new Exception("NFSE_PARSE_FAILED");
             tests++;
         }
@@ -52,23 +52,23 @@ internal static class NfseTests
         // between tests.
         string Response(string xml, string id = "1", string type = "NFSE", bool doubleBase64 = false)
         {
-            string b = CompressToBase64(xml);
-            if (doubleBase64) b = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(b));
-            return WrapHttpResponse(new { TipoAmbiente = "PRODUCAO", StatusProcessamento = "DOCUMENTOS_LOCALIZADOS", LoteDFe = new[] { new { NSU = id, TipoDocumento = type, ChaveAcesso = key, ArquivoXml = b } } });
+            string payload = CompressToBase64(xml);
+            if (doubleBase64) payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(payload));
+            return WrapHttpResponse(new { TipoAmbiente = "PRODUCAO", StatusProcessamento = "DOCUMENTOS_LOCALIZADOS", LoteDFe = new[] { new { NSU = id, TipoDocumento = type, ChaveAcesso = key, ArquivoXml = payload } } });
         }
     }
 
-    internal static string CompressToBase64(string s)
+    internal static string CompressToBase64(string text)
     {
-        using var ms = new MemoryStream();
-        // leaveOpen is true, so ms can still be read after the gzip stream is disposed. Disposing
+        using var output = new MemoryStream();
+        // leaveOpen is true, so output can still be read after the gzip stream is disposed. Disposing
         // it writes the gzip trailer first.
-        using (var gzip = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Compress, true))
+        using (var gzip = new System.IO.Compression.GZipStream(output, System.IO.Compression.CompressionMode.Compress, true))
         {
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(s);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
             gzip.Write(bytes);
         }
-        return Convert.ToBase64String(ms.ToArray());
+        return Convert.ToBase64String(output.ToArray());
     }
 
     /// <summary>

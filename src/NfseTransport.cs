@@ -30,11 +30,11 @@ internal static class NfseTransport
         if (response.Content.Headers.ContentLength > 41943040) throw new InvalidOperationException("RESPONSE_TOO_LARGE");
         using var stream = response.Content.ReadAsStream();
         using var buffer = new MemoryStream();
-        var chunk = new byte[8192]; int total;
-        while ((total = stream.Read(chunk, 0, chunk.Length)) > 0)
+        var chunk = new byte[8192]; int read;
+        while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
         {
-            if (buffer.Length + total > 41943040) throw new InvalidOperationException("RESPONSE_TOO_LARGE");
-            buffer.Write(chunk, 0, total);
+            if (buffer.Length + read > 41943040) throw new InvalidOperationException("RESPONSE_TOO_LARGE");
+            buffer.Write(chunk, 0, read);
         }
         // A strict decoder throws on invalid UTF-8 instead of replacing the bad bytes.
         string body = new System.Text.UTF8Encoding(false, true).GetString(buffer.ToArray());
@@ -50,22 +50,22 @@ internal static class NfseTransport
         // The 48 MiB envelope limit allows for JSON escaping on top of the 40 MiB body cap.
         if (envelope.Length > 50331648 || !Regex.IsMatch(previous, "^[0-9]{15}$") || !new[] { 1, 2 }.Contains(environment)) throw new InvalidOperationException("INVALID_RESPONSE");
         using var outer = JsonDocument.Parse(envelope);
-        int http = outer.RootElement.GetProperty("httpStatus").GetInt32();
+        int httpStatus = outer.RootElement.GetProperty("httpStatus").GetInt32();
         string body = outer.RootElement.GetProperty("body").GetString() ?? "";
         // On rate limiting, ultNSU and maxNSU stay equal to previous, so the caller retries from
         // the same place.
-        if (http == 429) return new { status = 656, ultNSU = previous, maxNSU = previous, documents = Array.Empty<object>(), rawResponse = envelope };
-        if (http != 200 && http != 404) throw new InvalidOperationException("FISCAL_SERVICE_REJECTED");
+        if (httpStatus == 429) return new { status = 656, ultNSU = previous, maxNSU = previous, documents = Array.Empty<object>(), rawResponse = envelope };
+        if (httpStatus != 200 && httpStatus != 404) throw new InvalidOperationException("FISCAL_SERVICE_REJECTED");
         using var doc = JsonDocument.Parse(body);
         var root = doc.RootElement;
         string expected = environment == 1 ? "PRODUCAO" : "HOMOLOGACAO";
         if (root.GetProperty("TipoAmbiente").GetString() != expected) throw new InvalidOperationException("ENVIRONMENT_MISMATCH");
-        string local = root.GetProperty("StatusProcessamento").GetString();
+        string processing = root.GetProperty("StatusProcessamento").GetString();
         var batch = root.GetProperty("LoteDFe");
         if (batch.ValueKind != JsonValueKind.Array || batch.GetArrayLength() > 50) throw new InvalidOperationException("INVALID_BATCH");
         // A 404 is accepted only here, as "none found" with an empty batch.
-        if (local == "NENHUM_DOCUMENTO_LOCALIZADO" && batch.GetArrayLength() == 0) return new { status = 137, ultNSU = previous, maxNSU = previous, documents = Array.Empty<object>(), rawResponse = envelope };
-        if (http != 200 || local != "DOCUMENTOS_LOCALIZADOS" || batch.GetArrayLength() == 0) throw new InvalidOperationException("FISCAL_SERVICE_REJECTED");
+        if (processing == "NENHUM_DOCUMENTO_LOCALIZADO" && batch.GetArrayLength() == 0) return new { status = 137, ultNSU = previous, maxNSU = previous, documents = Array.Empty<object>(), rawResponse = envelope };
+        if (httpStatus != 200 || processing != "DOCUMENTOS_LOCALIZADOS" || batch.GetArrayLength() == 0) throw new InvalidOperationException("FISCAL_SERVICE_REJECTED");
         var result = new List<object>();
         string ultimo = previous;
         long buffered = 0;
@@ -97,8 +97,8 @@ internal static class NfseTransport
             if (!Regex.IsMatch(key, "^[0-9]{50}$")) throw new InvalidOperationException("INVALID_DOCUMENT_KEY");
             // An NFSE carries its key as "NFS"+key in infNFSe/@Id, while an EVENTO carries the
             // bare key in chNFSe.
-            var id2 = kind == "NFSE" ? document.Descendants().FirstOrDefault(x => x.Name.LocalName == "infNFSe")?.Attribute("Id")?.Value : document.Descendants().FirstOrDefault(x => x.Name.LocalName == "chNFSe")?.Value;
-            if (id2 != (kind == "NFSE" ? "NFS" + key : key)) throw new InvalidOperationException("DOCUMENT_KEY_MISMATCH");
+            var carriedKey = kind == "NFSE" ? document.Descendants().FirstOrDefault(x => x.Name.LocalName == "infNFSe")?.Attribute("Id")?.Value : document.Descendants().FirstOrDefault(x => x.Name.LocalName == "chNFSe")?.Value;
+            if (carriedKey != (kind == "NFSE" ? "NFS" + key : key)) throw new InvalidOperationException("DOCUMENT_KEY_MISMATCH");
             result.Add(new { nsu = id, kind });
             ultimo = id;
         }

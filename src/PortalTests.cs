@@ -8,9 +8,9 @@ internal static class PortalTests
 {
     internal static int Run()
     {
-        // RejectionCount counts both passed assertions and expected rejections, and it becomes the
-        // return value.
-        int RejectionCount = 0; void Expect(bool b) { if (!b) throw new Exception("Portal fixture " + RejectionCount); RejectionCount++; }
+        // Both passed assertions and expected rejections add to checks, which becomes the return
+        // value.
+        int checks = 0; void Expect(bool value) { if (!value) throw new Exception("Portal fixture " + checks); checks++; }
         // These are rejected: plain http, a lookalike suffix host, a foreign host, an IP address,
         // userinfo, a non-default port, a fragment, and CRLF.
         string[] bad = {
@@ -36,17 +36,17 @@ internal static class PortalTests
             ExpectRejected(() => PortalTransport.Prepare("rs", document.RootElement));
         }
 
-        using var SigningKey = RSA.Create(2048);
+        using var signingKey = RSA.Create(2048);
         // The challenge is built in the shape PortalPrChallenge.Sign reads: inicializadoJson holding
         // algoritmoHash, formatoDadosEntrada, formatoDadosSaida, nonce and assinaturas.
         static string BuildSignRequest(string algorithm, string[] hashes) => JsonSerializer.Serialize(new { inicializadoJson = JsonSerializer.Serialize(new { algoritmoHash = algorithm, formatoDadosEntrada = "Hexadecimal", formatoDadosSaida = "Hexadecimal", nonce = "fixed", assinaturas = new[] { new { hashes } } }) });
-        byte[] SignWithKey(byte[] data) => SigningKey.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        byte[] SignWithKey(byte[] data) => signingKey.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var signed = JsonDocument.Parse(PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "010203" }), SignWithKey));
         Expect(signed.RootElement.GetProperty("nonce").GetString() == "fixed");
         byte[] signature = Convert.FromHexString(signed.RootElement.GetProperty("assinaturas")[0].GetProperty("hashes")[0].GetString()!);
         // The hex hash "010203" must be signed as the raw bytes 1,2,3, and the result must verify
         // with the same key.
-        Expect(SigningKey.VerifyData(new byte[] { 1, 2, 3 }, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        Expect(signingKey.VerifyData(new byte[] { 1, 2, 3 }, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         // SHA1 is refused before any signing happens; the signer succeeds, so only that refusal
         // counts as a rejection.
         ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA1", new[] { "01" }), _ => [1]));
@@ -55,7 +55,7 @@ internal static class PortalTests
         ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "01", "02", "03" }), _ => [1]));
         ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA256", Array.Empty<string>()), _ => [1]));
         ExpectRejected(() => PortalPrChallenge.Sign(BuildSignRequest("SHA256", new[] { "0" }), _ => [1]));
-        return RejectionCount;
-        void ExpectRejected(Action action) { try { action(); } catch { RejectionCount++; return; } throw new Exception("Portal fixture accepted unsafe input"); }
+        return checks;
+        void ExpectRejected(Action action) { try { action(); } catch { checks++; return; } throw new Exception("Portal fixture accepted unsafe input"); }
     }
 }

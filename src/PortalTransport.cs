@@ -260,10 +260,10 @@ internal static class PortalTransport
             Console.Error.WriteLine("FC_A3_STAGE:authorize");
             // The cookie jar key ties the device, document, upper-case thumbprint and id together,
             // so no other combination shares these cookies.
-            var owner2 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(device + ":" + document + ":" + thumbprint.ToUpperInvariant() + ":" + id))).ToLowerInvariant();
-            var container = PortalCookies.Load(owner2, provider);
-            using var handler0 = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
-            using var startClient = new HttpClient(handler0) { Timeout = TimeSpan.FromSeconds(25) };
+            var session = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(device + ":" + document + ":" + thumbprint.ToUpperInvariant() + ":" + id))).ToLowerInvariant();
+            var container = PortalCookies.Load(session, provider);
+            using var startHandler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
+            using var startClient = new HttpClient(startHandler) { Timeout = TimeSpan.FromSeconds(25) };
             // The signed contract is these lines joined by "\n"; the service must rebuild it in
             // this order and case to check the proof.
             string[] segmentArray = [
@@ -339,7 +339,7 @@ internal static class PortalTransport
             var body = Read(response, payload.GetProperty("limit").GetInt32());
             // Cookies are saved only after the body has been read within the limit; a throw above
             // leaves the stored jar untouched.
-            PortalCookies.Save(owner2, provider, container);
+            PortalCookies.Save(session, provider, container);
             string? signature = null, signingCertificate = null;
             // The challenge is signed only when the certificate request returned 200; any other
             // reply comes back with signature null.

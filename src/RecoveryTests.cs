@@ -2,9 +2,9 @@ internal static class RecoveryTests
 {
     internal static int Run()
     {
-        var AssertionCount=0;
-        void Check(bool value){if(!value)throw new System.Exception("Recovery assertion");AssertionCount++;}
-        void ExpectRejection(System.Action action){try{action();}catch(System.InvalidOperationException){AssertionCount++;return;}throw new System.Exception("Expected recovery rejection");}
+        var checks=0;
+        void Check(bool value){if(!value)throw new System.Exception("Recovery assertion");checks++;}
+        void ExpectRejection(System.Action action){try{action();}catch(System.InvalidOperationException){checks++;return;}throw new System.Exception("Expected recovery rejection");}
         // The key has "55" at positions 20–21; line 130 replaces it with "65" to show that Prepare
         // rejects the other model code.
         var key=new string('1',20)+"55"+new string('1',22);var cnpj="12345678000190";var cursor="000000000000100";
@@ -30,6 +30,6 @@ internal static class RecoveryTests
         var empty=System.Text.Json.JsonSerializer.SerializeToElement(RecoveryTransport.Parse(BuildDistributionResponse("",656),cnpj,1,key,cursor));
         empty=empty.GetProperty("nsu");Check(empty.GetString()==cursor);
         // Returns how many assertions passed; any failure throws instead of returning.
-        return AssertionCount;
+        return checks;
     }
 }
