@@ -8,14 +8,14 @@ using System.Text.RegularExpressions;
 
 internal static class Certificates {
     public static bool IsA3(X509Certificate2 certificate) {
-        var policy = certificate.Extensions.Cast<X509Extension>().FirstOrDefault(e => e.Oid?.Value == "2.5.29.32");
+        var policy = certificate.Extensions.FirstOrDefault(e => e.Oid?.Value == "2.5.29.32");
         if (policy is null) return false;
         var reader = new AsnReader(policy.RawData, AsnEncodingRules.DER).ReadSequence();
         while (reader.HasData) if (reader.ReadSequence().ReadObjectIdentifier().StartsWith("2.16.76.1.2.3.", StringComparison.Ordinal)) return true;
         return false;
     }
     public static string Identity(X509Certificate2 certificate) {
-        var extension = certificate.Extensions.Cast<X509Extension>().FirstOrDefault(e => e.Oid?.Value == "2.5.29.17");
+        var extension = certificate.Extensions.FirstOrDefault(e => e.Oid?.Value == "2.5.29.17");
         if (extension is null) return "";
         var sans = new AsnReader(extension.RawData, AsnEncodingRules.DER).ReadSequence();
         var cpf = ""; var cnpj = "";

@@ -44,7 +44,7 @@ internal static class PortalCookies {
         return cookies;
     }
     internal static void Save(string session, string provider, CookieContainer jar) {
-        Item[] items = jar.GetAllCookies().Cast<Cookie>().Where(c => !c.Expired).Select(c => new Item(c.Name, c.Value, c.Domain, c.Path, c.Secure, c.HttpOnly, c.Expires)).ToArray();
+        Item[] items = jar.GetAllCookies().Where(c => !c.Expired).Select(c => new Item(c.Name, c.Value, c.Domain, c.Path, c.Secure, c.HttpOnly, c.Expires)).ToArray();
         if (items.Length > 100) throw new InvalidOperationException("PORTAL_SESSION_LIMIT");
         // Each save restarts the one-hour window that Load enforces.
         byte[] payload = JsonSerializer.SerializeToUtf8Bytes(new Stored(provider, DateTimeOffset.UtcNow.AddHours(1), items));

@@ -30,9 +30,7 @@ internal static class PortalTests
         // Prepare throw.
         foreach (string header in new[] { "Authorization: secret", "Cookie: x=1", "Referer: https://evil.test/", "X-Requested-With: x\r\nInjected: y" })
         {
-            object request = new { url = "https://www.sefaz.rs.gov.br/", method = "GET", fields = (string)null, multipart = false, headers = new[] { header }, limit = 100 };
-            string raw = JsonSerializer.Serialize(request);
-            using var document = JsonDocument.Parse(raw);
+            using var document = JsonSerializer.SerializeToDocument(new { url = "https://www.sefaz.rs.gov.br/", method = "GET", fields = (string)null, multipart = false, headers = new[] { header }, limit = 100 });
             ExpectRejected(() => PortalTransport.Prepare("rs", document.RootElement));
         }
 

@@ -266,7 +266,7 @@ internal static class PortalTransport
             using var startClient = new HttpClient(startHandler) { Timeout = TimeSpan.FromSeconds(25) };
             // The signed contract is these lines joined by "\n"; the service must rebuild it in
             // this order and case to check the proof.
-            string[] segmentArray = [
+            var contract = string.Join("\n",
                 "Jaldarel A3 fiscal access v1",
                 provider,
                 document,
@@ -274,13 +274,11 @@ internal static class PortalTransport
                 device,
                 id,
                 index.ToString(CultureInfo.InvariantCulture),
-                lease
-            ];
-            var contract = string.Join("\n", segmentArray);
+                lease);
             using var key = certificate.GetRSAPrivateKey() ?? throw new InvalidOperationException("CERTIFICATE_PRIVATE_KEY_UNAVAILABLE");
             var proof = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(contract), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             // Skip(1) leaves out the leaf, which is sent on its own as certificate.
-            var intermediates = string.Join("\n", chain.ChainElements.Cast<X509ChainElement>().Skip(1).Select(e => e.Certificate.ExportCertificatePem()));
+            var intermediates = string.Join("\n", chain.ChainElements.Skip(1).Select(e => e.Certificate.ExportCertificatePem()));
             using var start = new HttpRequestMessage(HttpMethod.Post, "https://www.jaldarel.com.br/app/api/v1/a3/v1/portal/started");
             start.Headers.Add("Authorization", token);
             start.Content = new StringContent(JsonSerializer.Serialize(new

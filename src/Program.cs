@@ -12,7 +12,7 @@ internal static class Program {
             if (args.Length == 1 && args[0] == "--self-test") { SelfTest.Run(); Console.WriteLine(JsonSerializer.Serialize(new { recovery = RecoveryTests.Run(), events = EventTests.Run(), states = StateTests.Run(), portal = PortalTests.Run(), failures = 0 })); return 0; }
             // One JSON request per invocation is read from a single stdin line. End of input
             // becomes an empty string, which fails to parse and returns the generic error reply.
-            string? line = Console.ReadLine() ?? "";
+            string line = Console.ReadLine() ?? "";
             if (line.Length > 8192) throw new InvalidOperationException("REQUEST_TOO_LARGE");
             using JsonDocument request = JsonDocument.Parse(line);
             JsonElement root = request.RootElement;

@@ -37,7 +37,7 @@ internal static class RecoveryTransport
             throw new InvalidOperationException("INVALID_NSU");
         }
         var root = Fiscal.ReadXml(response, 41943040).Root;
-        var ns = (System.Xml.Linq.XNamespace)"http://www.portalfiscal.inf.br/nfe";
+        XNamespace ns = "http://www.portalfiscal.inf.br/nfe";
         if (root?.Name != ns + "retDistDFeInt")
         {
             throw new InvalidOperationException("INVALID_RESPONSE");
@@ -92,7 +92,7 @@ internal static class RecoveryTransport
             }
             documents.Add(new { key, schema });
         }
-        return new { status, nsu = cursor, maxNsu = cursor, documents = documents, raw = response };
+        return new { status, nsu = cursor, maxNsu = cursor, documents, raw = response };
     }
 
     internal static object Fetch(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, string document, int uf, int environment, string key, string cursor)

@@ -104,7 +104,7 @@ internal static class StateTransport
         var settings = new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 4194304 };
         using var reader = System.Xml.XmlReader.Create(new StringReader(xml), settings);
         var document = System.Xml.Linq.XDocument.Load(reader);
-        var ns = (System.Xml.Linq.XNamespace)"http://www.portalfiscal.inf.br/nfe";
+        System.Xml.Linq.XNamespace ns = "http://www.portalfiscal.inf.br/nfe";
         var matches = document.Descendants(ns + local).ToArray();
         // Zero or several result elements give an empty status and are never read as success.
         if (matches.Length != 1)
@@ -188,6 +188,6 @@ internal static class StateTransport
             var key = intent.GetProperty("key").GetString()!;
             keysRaw = Post(fiscal, new Operation("NFeConsultaProtocolo4", "nfeConsultaNF", "<consSitNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"4.00\"><tpAmb>1</tpAmb><xServ>CONSULTAR</xServ><chNFe>" + key + "</chNFe></consSitNFe>"));
         }
-        return new { result = System.Text.Json.JsonSerializer.Serialize(new { provider = "sp_nfce", type = intent.GetProperty("type").GetString(), raw = raw, keysRaw = keysRaw }) };
+        return new { result = System.Text.Json.JsonSerializer.Serialize(new { provider = "sp_nfce", type = intent.GetProperty("type").GetString(), raw, keysRaw }) };
     }
 }
