@@ -99,11 +99,9 @@ internal static class StateTransport
     }
     internal static string Status(string xml, string local)
     {
-        // DTDs are prohibited and no resolver is set, so entity declarations cause a parse error
-        // instead of being expanded.
-        var settings = new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 4194304 };
-        using var reader = System.Xml.XmlReader.Create(new StringReader(xml), settings);
-        var document = System.Xml.Linq.XDocument.Load(reader);
+        // Fiscal.ReadXml prohibits DTDs and sets no resolver, so entity declarations cause a parse
+        // error instead of being expanded.
+        var document = Fiscal.ReadXml(xml, 4194304);
         System.Xml.Linq.XNamespace ns = "http://www.portalfiscal.inf.br/nfe";
         var matches = document.Descendants(ns + local).ToArray();
         // Zero or several result elements give an empty status and are never read as success.
