@@ -29,7 +29,7 @@ internal static class PortalCookies {
     }
     internal static CookieContainer Load(string session, string provider) {
         // A missing file is not an error; it yields an empty container.
-        var cookies = new CookieContainer(100, 50, 4096); string file = PathFor(session); if (!System.IO.File.Exists(file)) return cookies;
+        var cookies = new CookieContainer(100, 50, CookieContainer.DefaultCookieLengthLimit); string file = PathFor(session); if (!System.IO.File.Exists(file)) return cookies;
         // The size is checked before decrypting so an oversized file never reaches DPAPI or the
         // JSON parser.
         if (new FileInfo(file).Length > 131_072) throw new InvalidOperationException("PORTAL_SESSION_LIMIT");
